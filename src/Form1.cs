@@ -113,7 +113,9 @@ namespace FenteRa
             // set before any message is handled.
             strRelayServerAgentINIPath = strCurrentDirectory + "\\RelayServerAgent.ini";
 
-            this.Visible = false;
+            // Load runs while Application.Run is showing the form, so the hide is posted to run
+            // after the form is shown.
+            BeginInvoke(new MethodInvoker(Hide));
             this.ShowInTaskbar = false;
 
             // 3 * 60 * 1000 = 180000 ms, one keep-alive round every three minutes. The timer
@@ -284,6 +286,35 @@ namespace FenteRa
             public IntPtr dwData;
             public int cbData;
             public IntPtr lpData;
+        }
+
+        /// <summary>
+        /// The lpData block of the login requests, laid out as the companion's C struct: each
+        /// UTF-16 buffer followed by the number of characters used in it.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct LoginInfo
+        {
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+            public char[] wszUserID;
+            public int iUserIDLen;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+            public char[] wszPassword;
+            public int iPasswordLen;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+            public char[] wszTicket;
+            public int iTicketLen;
+        }
+
+        /// <summary>
+        /// The lpData block of 5008, laid out the same way.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct ProfileInfo
+        {
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+            public char[] wszDeviceStatus;
+            public int iDeviceStatusLen;
         }
 
         /// <summary>

@@ -55,6 +55,7 @@ namespace FenteRa
         private string servicePortalURLRelayS = "https://portal.relayservice.example";
         private string strRelayServerAgentINIPath = "";
         private string strINI_App_Common = "Common";
+        private string strINI_Key_PortalURL = "PortalURL";
 
         private string strINI_Key_AreaURL = "AreaURL";
         private string strINI_Key_CusID = "CusID";
@@ -112,6 +113,11 @@ namespace FenteRa
             // executable. Every request reads its session back from this file, so the path must be
             // set before any message is handled.
             strRelayServerAgentINIPath = strCurrentDirectory + "\\RelayServerAgent.ini";
+
+            // The portal's address can be set in the INI file; the public portal is the default.
+            StringBuilder sbPortalURL = new StringBuilder(500);
+            GetPrivateProfileString(strINI_App_Common, strINI_Key_PortalURL, servicePortalURLRelayS, sbPortalURL, (UInt32)sbPortalURL.Capacity, strRelayServerAgentINIPath);
+            servicePortalURLRelayS = sbPortalURL.ToString();
 
             // Load runs while Application.Run is showing the form, so the hide is posted to run
             // after the form is shown.

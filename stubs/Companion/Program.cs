@@ -32,7 +32,7 @@ namespace FenteRa.Companion
             fenteRa.IsBackground = true;
             fenteRa.Start();
 
-            Form window = FindWindow("QualeTo_WIFIGO", TimeSpan.FromSeconds(60));
+            Form window = FindHiddenWindow("QualeTo_WIFIGO", TimeSpan.FromSeconds(60));
             if (window == null)
             {
                 Console.Error.WriteLine("No window titled QualeTo_WIFIGO");
@@ -57,7 +57,7 @@ namespace FenteRa.Companion
             return 0;
         }
 
-        private static Form FindWindow(string title, TimeSpan timeout)
+        private static Form FindHiddenWindow(string title, TimeSpan timeout)
         {
             DateTime until = DateTime.Now + timeout;
             while (DateTime.Now < until)
@@ -66,7 +66,9 @@ namespace FenteRa.Companion
                 {
                     foreach (Form form in Application.OpenForms)
                     {
-                        if (form.IsHandleCreated && form.Text == title)
+                        // The window is hidden once Form1_Load has read its settings; before
+                        // that its handle is recreated, and a request would find no INI path.
+                        if (form.IsHandleCreated && !form.Visible && form.Text == title)
                         {
                             return form;
                         }

@@ -355,7 +355,8 @@ namespace FenteRa
                 }
                 else
                 {
-                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Result, iRC_FAILED_GetServiceArea.ToString(), strRelayServerAgentINIPath);
+                    int iRC_FAILED = strXmlTag == "getserviceareabyticket" ? iRC_FAILED_GetServiceAreaByTicket : iRC_FAILED_GetServiceArea;
+                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Result, iRC_FAILED.ToString(), strRelayServerAgentINIPath);
                 }
             }
             catch
@@ -492,7 +493,8 @@ namespace FenteRa
                 }
                 else
                 {
-                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Result, iRC_FAILED_GetServiceArea.ToString(), strRelayServerAgentINIPath);
+                    int iRC_FAILED = strXmlTag == "loginbyticket" ? iRC_FAILED_LoginByTicket : iRC_FAILED_Login;
+                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Result, iRC_FAILED.ToString(), strRelayServerAgentINIPath);
                 }
             }
             catch

@@ -127,13 +127,10 @@ long WritePrivateProfileString(const char *lpAppName, const char *lpKeyName,
         cut = rest = text + strlen(text);
     }
     fwrite(text, 1, (size_t)(cut - text), f);
-    if (line == NULL && section_end == NULL) {
-        if (cut > text && cut[-1] != '\n')
-            fputc('\n', f);
-        fprintf(f, "[%s]\n", lpAppName);
-    } else if (line == NULL && cut > text && cut[-1] != '\n') {
+    if (line == NULL && cut > text && cut[-1] != '\n')
         fputc('\n', f);
-    }
+    if (line == NULL && section_end == NULL)
+        fprintf(f, "[%s]\n", lpAppName);
     fprintf(f, "%s=%s\n", lpKeyName, lpString);
     fputs(rest, f);
     fclose(f);

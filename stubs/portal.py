@@ -27,11 +27,15 @@ devices = {}    # (user ID, devicemd5mac) -> {"deviceid", "deviceticket", "devic
 options = None
 
 
+def elements(children):
+    """(name, value) pairs as elements in order; a value that is a list of pairs nests them."""
+    return "".join("<%s>%s</%s>" % (name, elements(value) if isinstance(value, list) else escape(value), name)
+                   for name, value in children)
+
+
 def reply(root, status, *children):
-    """The reply document: root, its status, then (name, value) children in order."""
-    body = "<status>%s</status>" % status
-    body += "".join("<%s>%s</%s>" % (name, escape(value), name) for name, value in children)
-    return "<%s>%s</%s>" % (root, body, root)
+    """The reply document: root, its status, then the children."""
+    return elements([(root, [("status", status)] + list(children))])
 
 
 def service_area(request, root):
@@ -85,13 +89,9 @@ def list_profile(request, root):
     user_id = tickets.get(request.findtext("userticket", ""))
     if user_id is None or users[user_id]["cusid"] != request.findtext("cusid", ""):
         return reply(root, FAILED)
-    body = "<status>0</status>"
-    for (owner, _), device in devices.items():
-        if owner == user_id:
-            body += "<profile>%s</profile>" % "".join(
-                "<%s>%s</%s>" % (name, escape(device[name]), name)
-                for name in ("deviceid", "devicestatus", "devicename", "deviceservice"))
-    return "<%s>%s</%s>" % (root, body, root)
+    profiles = [("profile", [(name, device[name]) for name in ("deviceid", "devicestatus", "devicename", "deviceservice")])
+                for (owner, _), device in devices.items() if owner == user_id]
+    return reply(root, "0", *profiles)
 
 
 def session_device(request):

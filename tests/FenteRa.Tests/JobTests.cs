@@ -105,8 +105,16 @@ namespace FenteRa.Tests
         public JobTests(Portal portal)
         {
             this.portal = portal;
-            File.WriteAllText(IniPath, "[Common]\nPortalURL=https://localhost:" + portal.Port + "\n");
+            NewIni();
             File.Delete(LogPath);
+        }
+
+        /// <summary>
+        /// A RelayServerAgent.ini that points FenteRa at the portal stand-in and holds nothing else.
+        /// </summary>
+        private void NewIni()
+        {
+            File.WriteAllText(IniPath, "[Common]\nPortalURL=https://localhost:" + portal.Port + "\n");
         }
 
         [Fact]
@@ -148,7 +156,7 @@ namespace FenteRa.Tests
         public void Authorisation_LogsIn_AndGives16ForAWrongPassword()
         {
             Send("5011 " + user + " " + Password, "5015 " + user + " " + Password);
-            File.WriteAllText(IniPath, "[Common]\nPortalURL=https://localhost:" + portal.Port + "\n");
+            NewIni();
 
             List<string> ini = Send("5005 " + user + " " + Password, "5005 " + user + " wrong");
 

@@ -408,7 +408,8 @@ namespace FenteRa
                                 "<userticket>" + SecurityElement.Escape(strTicket) + "</userticket>" +
                                 "</getservicearea>";
 
-                WriteLog("[GetServiceAreaByTicket] " + strXML);
+                // The ticket is masked in the log as the password is in GetServiceArea.
+                WriteLog("[GetServiceAreaByTicket] " + strXML.Replace("<userticket>" + SecurityElement.Escape(strTicket) + "</userticket>", "<userticket>***</userticket>"));
 
                 string strResponseXML = postDataForRelayServer(servicePortalURLRelayS + "/aae/getserviceareabyticket", strXML);
                 
@@ -609,7 +610,7 @@ namespace FenteRa
                                  "</loginbyticket>";
 
                     string strDispayCMD = "[Login] ServiceAreaUrl :" + strServiceAreaUrl + 
-                                          ", XML :" + str;
+                                          ", XML :" + str.Replace("<userticket>" + SecurityElement.Escape(strTicket) + "</userticket>", "<userticket>***</userticket>");
                     WriteLog(strDispayCMD);
 
                     //get token
@@ -744,7 +745,7 @@ namespace FenteRa
         /// </summary>
         private void GetAuthorizationRelaySByTicket(string strTicket)
         {
-            WriteLog("[GetAuthorizationRelaySByTicket] Ticket :" + strTicket);
+            WriteLog("[GetAuthorizationRelaySByTicket] Ticket :***");
 
             try
             {

@@ -167,14 +167,18 @@ namespace FenteRa.Tests
         }
 
         [Fact]
-        public void Tickets_AuthoriseAndLogIn_AndAnUnknownTicketIsRefused()
+        public void Tickets_AuthoriseAndLogIn_MaskingTheTicket_AndAnUnknownTicketIsRefused()
         {
             string ticket = Value(LogIn().Last(), "Common", "UserTicket");
+            File.Delete(LogPath);
 
             List<string> ini = Send("5012 " + ticket, "5014 " + ticket, "5010 " + ticket,
                                     "5010 unknown", "5012 unknown", "5014 unknown");
 
             Assert.Equal(new[] { "0", "0", "0", "16", "133", "149" }, ini.Select(i => Value(i, "Common", "Result")));
+            string log = File.ReadAllText(LogPath);
+            Assert.Contains("<userticket>***</userticket>", log);
+            Assert.DoesNotContain(ticket, log);
         }
 
         [Fact]

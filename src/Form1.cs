@@ -52,6 +52,7 @@ namespace FenteRa
         private int iRC_SUCCESS = 0;
 
         private System.Timers.Timer tCheckAlive;
+        private object oLogLock = new object();
         private string servicePortalURLRelayS = "https://portal.relayservice.example";
         private string strRelayServerAgentINIPath = "";
         private string strINI_App_Common = "Common";
@@ -1182,7 +1183,8 @@ namespace FenteRa
         /// <summary>
         /// Appends to relay.log next to the executing assembly and creates the file if absent.
         /// Exceptions from File.AppendText, such as a file held open elsewhere, are not caught here
-        /// and reach the caller, even when it is inside a catch block.
+        /// and reach the caller, even when it is inside a catch block. The keep-alive timer's thread
+        /// and the UI thread take turns through oLogLock.
         /// </summary>
         private void WriteLog(string strLog)
         {
@@ -1196,10 +1198,13 @@ namespace FenteRa
 
             StreamWriter logFile;
 
-            logFile = File.AppendText(filepath);
-            logFile.Write(strLine);
-            logFile.Flush();
-            logFile.Close();
+            lock (oLogLock)
+            {
+                logFile = File.AppendText(filepath);
+                logFile.Write(strLine);
+                logFile.Flush();
+                logFile.Close();
+            }
         }
 
         #region Windows Form Designer generated code

@@ -1134,19 +1134,25 @@ namespace FenteRa
 
                 // get result：
                 WebResponse response = request.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream(), encoding);
-                char[] c = new char[513]; //read buffer, up to 512 chars per read
-                int dataLength = sr.Read(c,0, 512);
-                while (dataLength > 0)
+                try
                 {
-                    String str = new String(c,0, dataLength) ;
-                    resultStr += str;
-                    dataLength = sr.Read(c,0,512);
+                    StreamReader sr = new StreamReader(response.GetResponseStream(), encoding);
+                    char[] c = new char[513]; //read buffer, up to 512 chars per read
+                    int dataLength = sr.Read(c,0, 512);
+                    while (dataLength > 0)
+                    {
+                        String str = new String(c,0, dataLength) ;
+                        resultStr += str;
+                        dataLength = sr.Read(c,0,512);
+                    }
+                    sr = null;
+                    c = null;
                 }
-                response.Close();
+                finally
+                {
+                    response.Close();
+                }
                 encoding = null;
-                sr = null;
-                c = null;
                 return resultStr;
             }
             catch (Exception e)

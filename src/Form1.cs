@@ -123,7 +123,6 @@ namespace FenteRa
             // Load runs while Application.Run is showing the form, so the hide is posted to run
             // after the form is shown.
             BeginInvoke(new MethodInvoker(Hide));
-            this.ShowInTaskbar = false;
 
             // 3 * 60 * 1000 = 180000 ms, one keep-alive round every three minutes. The timer
             // starts enabled, and UpdateProfile later keeps it on only for device status "2".
@@ -1246,6 +1245,7 @@ namespace FenteRa
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(214, 156);
             this.Name = "Form1";
+            this.ShowInTaskbar = false;
             this.Text = "QualeTo_WIFIGO";
             this.Load += new System.EventHandler(this.Form1_Load);
             this.ResumeLayout(false);

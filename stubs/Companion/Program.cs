@@ -67,7 +67,7 @@ namespace FenteRa.Companion
                     foreach (Form form in Application.OpenForms)
                     {
                         // The window is hidden once Form1_Load has read its settings; before
-                        // that its handle is recreated, and a request would find no INI path.
+                        // that a request would find no INI path.
                         if (form.IsHandleCreated && !form.Visible && form.Text == title)
                         {
                             return form;

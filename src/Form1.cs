@@ -77,7 +77,7 @@ namespace FenteRa
         private string strINI_Key_DeviceStatus = "DeviceStatus";
         private string strINI_Key_DeviceName = "DeviceName";
         private string strINI_Key_DeviceService = "DeviceService";
-        private string strINI_Key_DeviceService_WG = "0005";
+        private string strDeviceService_WG = "0005";
 
 
         /// <summary>
@@ -456,9 +456,9 @@ namespace FenteRa
                     string _deviceidString = _responseNode.Item(0).SelectNodes("deviceid").Item(0).InnerText;
                     WritePrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, _deviceidString, strRelayServerAgentINIPath);
 
-                    string _ssoflagNode = _responseNode.Item(0).SelectNodes("ssoflag").Item(0).InnerText;
+                    string _ssoflagString = _responseNode.Item(0).SelectNodes("ssoflag").Item(0).InnerText;
 
-                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Ssoflag, _ssoflagNode, strRelayServerAgentINIPath);
+                    WritePrivateProfileString(strINI_App_Common, strINI_Key_Ssoflag, _ssoflagString, strRelayServerAgentINIPath);
 
                     XmlNodeList _relayinfoNode = _responseNode.Item(0).SelectNodes("relayinfo");
                     // The count is written alongside the indexed keys Relayinfo_0, Relayinfo_1,
@@ -544,7 +544,7 @@ namespace FenteRa
                                  "<passwd>" + SecurityElement.Escape(strUserPW) + "</passwd>" +
                                  "<devicemd5mac>" + strMD5 + "</devicemd5mac>" +
                                  "<devicename>" + strComputerName + "</devicename>" +
-                                 "<deviceservice>" + strINI_Key_DeviceService_WG + "</deviceservice>" +
+                                 "<deviceservice>" + strDeviceService_WG + "</deviceservice>" +
                                  "<devicetype>01</devicetype>" +
                                  "<permission>0</permission>" + 
                                  "</login>";
@@ -604,7 +604,7 @@ namespace FenteRa
                                  "<userticket>" + SecurityElement.Escape(strTicket) + "</userticket>" +
                                  "<devicemd5mac>" + strMD5 + "</devicemd5mac>" +
                                  "<devicename>" + strComputerName + "</devicename>" +
-                                 "<deviceservice>" + strINI_Key_DeviceService_WG + "</deviceservice>" +
+                                 "<deviceservice>" + strDeviceService_WG + "</deviceservice>" +
                                  "<devicetype>01</devicetype>" +
                                  "<permission>0</permission>" +
                                  "</loginbyticket>";
@@ -990,7 +990,7 @@ namespace FenteRa
                          "<deviceticket>" + strDeviceTicket + "</deviceticket>" +
                          "<profile>" +
                          "<devicename>" + strDeviceName + "</devicename>" +
-                         "<deviceservice>" + strINI_Key_DeviceService_WG + "</deviceservice>" +
+                         "<deviceservice>" + strDeviceService_WG + "</deviceservice>" +
                          "<devicestatus>" + SecurityElement.Escape(strDeviceStatus) + "</devicestatus>" +
                          "<permission>0</permission>" +
                          "</profile>" + 
@@ -1113,7 +1113,7 @@ namespace FenteRa
                 WebRequest request = WebRequest.Create(rUrl);
                 request.Method = "POST";
 
-                request.Headers.Add("Cookie", "ONE_VER=1_0; path=/; sid=" + strINI_Key_DeviceService_WG);//relayCookie
+                request.Headers.Add("Cookie", "ONE_VER=1_0; path=/; sid=" + strDeviceService_WG);//relayCookie
 
                 UTF8Encoding encoding = new UTF8Encoding();
                 // A null or blank body sends no content; every request built in this class passes

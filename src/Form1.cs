@@ -514,7 +514,7 @@ namespace FenteRa
                 StringBuilder result = new StringBuilder(500);
                 // The 500-character buffer means values longer than 499 characters come back
                 // truncated. A missing key yields the empty default.
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
 
@@ -580,7 +580,7 @@ namespace FenteRa
             try
             {
                 StringBuilder result = new StringBuilder(500);
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
 
@@ -671,7 +671,7 @@ namespace FenteRa
             try
             {
                 StringBuilder result = new StringBuilder(500);
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
                 // Stutas : 0 - OK, others - failed;
@@ -789,18 +789,18 @@ namespace FenteRa
                 XmlNodeList responseNode = null;
                 StringBuilder result = new StringBuilder(500);
 
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strCusidNode = result.ToString();
 
                 // The buffer is reused, and each read replaces its content, so every variable
                 // holds only its own key.
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceIdNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceTicket = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
                 strXML = "<logout>" +
@@ -854,16 +854,16 @@ namespace FenteRa
                 XmlNodeList responseNode = null;
                 StringBuilder result = new StringBuilder(500);
 
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strCusidNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_UserTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_UserTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strUserTicket = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceTicket = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
                 strXML = "<listprofile>" +
@@ -950,16 +950,16 @@ namespace FenteRa
             {
                 StringBuilder result = new StringBuilder(500);
 
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strCusidNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceIdNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceTicket = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
                 string strDeviceName = SystemInformation.ComputerName;
@@ -1044,16 +1044,16 @@ namespace FenteRa
             {
                 StringBuilder result = new StringBuilder(500);
 
-                UInt32 flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_CusID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strCusidNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceID, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceIdNode = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_DeviceTicket, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strDeviceTicket = result.ToString();
 
-                flag = GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
+                GetPrivateProfileString(strINI_App_Common, strINI_Key_AreaURL, "", result, (UInt32)result.Capacity, strRelayServerAgentINIPath);
                 string strServiceAreaUrl = result.ToString();
 
                 WriteLog("[KeepAlive] CusID :" + strCusidNode +

@@ -165,8 +165,7 @@ namespace FenteRa
                 // it is copied out with PtrToStructure before anything else.
                 case WM_COPYDATA:
                 {
-                    COPYDATASTRUCT _CopyData = new COPYDATASTRUCT();
-                    _CopyData = (COPYDATASTRUCT)m.GetLParam(_CopyData.GetType());
+                    COPYDATASTRUCT _CopyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
                     // In a 64-bit process ToInt32 throws OverflowException when dwData does not
                     // fit in 32 bits.
                     int _CopyDataType = _CopyData.dwData.ToInt32();
@@ -1167,8 +1166,6 @@ namespace FenteRa
         /// </summary>
         protected string GetMACAddress()
         {
-            NetworkInterface[] NetWrokInterface = NetworkInterface.GetAllNetworkInterfaces();
-
             string mac = string.Empty;
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
             {
